@@ -27,25 +27,14 @@ namespace ZalviBex.ZalviBexUnitySDK.Editor
         {
             var axes = new JArray();
             JObject axis = null;
-            int axesIndent = -1;
-            foreach (string line in File.ReadAllLines(inputManagerFile))
+            bool inAxes = false;
+            foreach (string text in File.ReadAllLines(inputManagerFile).Select(line => line.Trim()))
             {
-                string text = line.Trim();
-                int indent = line.Length - line.TrimStart().Length;
                 if (text == "m_Axes:")
                 {
-                    axesIndent = indent;
+                    inAxes = true;
                 }
-                else if (axesIndent < 0 || text.Length == 0)
-                {
-                    continue;
-                }
-                // The list ends at the next key at its own depth.
-                else if (indent <= axesIndent && !text.StartsWith("-"))
-                {
-                    break;
-                }
-                else if (text.StartsWith("- serializedVersion:"))
+                else if (inAxes && text.StartsWith("- serializedVersion:"))
                 {
                     axes.Add(axis = new JObject());
                 }

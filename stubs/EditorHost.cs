@@ -109,16 +109,9 @@ namespace UnityEditor.SceneManagement
         EmptyScene
     }
 
-    public enum NewSceneMode
-    {
-        Single,
-        Additive
-    }
-
     public static class EditorSceneManager
     {
-        public static Scene NewScene(NewSceneSetup setup, NewSceneMode mode = NewSceneMode.Single) =>
-            open(new SceneData(), mode == NewSceneMode.Single);
+        public static Scene NewScene(NewSceneSetup setup) => open(new SceneData(), true);
 
         /// <summary>A scene that is listed but not loaded is loaded where it stands.</summary>
         public static Scene OpenScene(string scenePath, OpenSceneMode mode = OpenSceneMode.Single)
