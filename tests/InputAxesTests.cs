@@ -44,8 +44,7 @@ namespace ZalviBex.ZalviBexUnitySDK.Editor.Tests
             Assert.False(Directory.Exists("Assets/Resources/ZalviBex"));
 
             // A file left by an interrupted build is deleted before a regular build.
-            Directory.CreateDirectory("Assets/Resources/ZalviBex");
-            File.WriteAllText(axesFile, "[]");
+            writeLeftoverAxesFile();
             SetInstrumented(false);
             Build("Regular");
             Assert.False(File.Exists("Regular/Resources/ZalviBex/ZalviBexInputAxisData.json"));
@@ -56,16 +55,14 @@ namespace ZalviBex.ZalviBexUnitySDK.Editor.Tests
         [Fact]
         public void EditorUpdateAfterALoadAndQuittingDeleteALeftoverFile()
         {
-            Directory.CreateDirectory("Assets/Resources/ZalviBex");
-            File.WriteAllText(axesFile, "[]");
+            writeLeftoverAxesFile();
             EditorHost.Load();
             Assert.True(File.Exists(axesFile));
             EditorHost.Update();
             Assert.False(File.Exists(axesFile));
             Assert.Contains("Info: Deleted " + axesFile + ": the Input Manager axes are added to instrumented builds only.", Log);
 
-            Directory.CreateDirectory("Assets/Resources/ZalviBex");
-            File.WriteAllText(axesFile, "[]");
+            writeLeftoverAxesFile();
             EditorHost.Quit();
             Assert.False(File.Exists(axesFile));
         }
@@ -83,6 +80,12 @@ namespace ZalviBex.ZalviBexUnitySDK.Editor.Tests
             EditorApplication.EnterPlaymode();
             Assert.Null(AltInput.InputAxesData);
             Assert.Contains(Log, line => line.StartsWith("Error: Could not read the Input Manager axes: Could not find file"));
+        }
+
+        private static void writeLeftoverAxesFile()
+        {
+            Directory.CreateDirectory("Assets/Resources/ZalviBex");
+            File.WriteAllText(axesFile, "[]");
         }
     }
 }
