@@ -174,6 +174,12 @@ namespace ZalviBex.ZalviBexUnitySDK.Editor
                     {
                         // The override is only rewritten on disk when serialized
                         serializeMethod.Invoke(profile, null);
+
+                        // Its symbols too take effect on a recompile, unless one was requested above
+                        if (profile == activeProfile && !profileChanged)
+                        {
+                            requestScriptCompilation(profile);
+                        }
                         profileChanged = true;
                     }
                 }

@@ -54,6 +54,17 @@ namespace ZalviBex.ZalviBexUnitySDK.Editor.Tests
             Assert.Single(BuildProfileModuleUtil.compilationRequests);
         }
 
+        [Fact]
+        public void AChangeToTheActiveProfilesPlayerSettingsOverrideAloneRequestsACompilation()
+        {
+            BuildProfile active = createProfile("Assets/Settings/Active.asset", new PlayerSettings(), "ZALVIBEX");
+            BuildProfile.SetActiveBuildProfile(active);
+
+            AltScriptingDefineSymbols.AddEverywhere("ZALVIBEX");
+            Assert.Equal("ZALVIBEX", PlayerSettings.GetScriptingDefineSymbols_Internal(active.playerSettings, "iOS"));
+            Assert.Equal(new[] { active }, BuildProfileModuleUtil.compilationRequests);
+        }
+
         private static BuildProfile createProfile(string path, PlayerSettings playerSettings, params string[] defines)
         {
             var profile = ScriptableObject.CreateInstance<BuildProfile>();
