@@ -236,9 +236,8 @@ namespace ZalviBex.ZalviBexUnitySDK.Editor
                 {
                     // The target is passed by its name string, the same key that
                     // namedBuildTargets() deduplicates on.
-                    var internalDefines = getMethod.Invoke(null,
-                        new object[] { playerSettings, namedTarget.TargetName }) as string;
-                    var defines = AltBuildInstrumentation.SplitDefines(internalDefines);
+                    var defines = AltBuildInstrumentation.SplitDefines(getMethod.Invoke(null,
+                        new object[] { playerSettings, namedTarget.TargetName }) as string);
                     var updatedDefines = change(defines);
                     if (updatedDefines.SequenceEqual(defines))
                     {
