@@ -150,12 +150,6 @@ namespace ZalviBex.ZalviBexUnitySDK.Editor
                     {
                         scriptingDefinesProperty.SetValue(profile, updatedDefines);
                         profileChanged = true;
-
-                        // The active profile's changes only take effect on a recompile
-                        if (profile == activeProfile)
-                        {
-                            requestScriptCompilation(profile);
-                        }
                     }
                 }
 
@@ -174,12 +168,6 @@ namespace ZalviBex.ZalviBexUnitySDK.Editor
                     {
                         // The override is only rewritten on disk when serialized
                         serializeMethod.Invoke(profile, null);
-
-                        // Its symbols too take effect on a recompile, unless one was requested above
-                        if (profile == activeProfile && !profileChanged)
-                        {
-                            requestScriptCompilation(profile);
-                        }
                         profileChanged = true;
                     }
                 }
@@ -189,6 +177,13 @@ namespace ZalviBex.ZalviBexUnitySDK.Editor
                 if (!profileChanged)
                 {
                     continue;
+                }
+
+                // The active profile's changes, to its defines or its override, only take effect
+                // on a recompile
+                if (profile == activeProfile)
+                {
+                    requestScriptCompilation(profile);
                 }
 
                 EditorUtility.SetDirty(profile);
